@@ -72,8 +72,8 @@ namespace PeglinQuickRestart
             // If a death screen is active, its Press runs so that its buttons lock and its state
             // is tracked; Press returns false if that screen is already leaving.
             var endRun = RunOverScreen.Current;
-            // Both Handled and Started count as success; only Refused gives false.
-            return endRun != null ? endRun.Press("api") : restarter.Request(null, "api") != RestartResult.Refused;
+            // Both Handled and Started count as success; only NotStarted gives false.
+            return endRun != null ? endRun.Press("api") : restarter.Request(null, "api") != RestartResult.NotStarted;
         }
 
         /// <summary>

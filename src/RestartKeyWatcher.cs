@@ -5,7 +5,6 @@
  * OnGUI then shows a "Restarting" message, the restarter's notice or the hold countdown, in that
  * order of priority.
  */
-using Battle.StateMachine;
 using UnityEngine;
 
 namespace PeglinQuickRestart

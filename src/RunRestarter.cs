@@ -186,7 +186,7 @@ internal sealed class RunRestarter
         }
 
         // Once the run has been won, the game's own buttons finish it. No notice is shown.
-        if (Wins.Blocks(handlerTakesIt: false))
+        if (Wins.Blocks(anotherModHandles: false))
         {
             Plugin.Log.LogInfo(
                 "Restart ignored: the run has been won, so the game's own buttons finish it.");
