@@ -30,8 +30,6 @@ namespace PeglinQuickRestart.Tests
 
         public void Dispose() => Game.ResetAll();
 
-        private static string Setup() => Player.RunSetup();
-
         [Fact]
         public void LoadingBindsSettingsPatchesAndKeepsTheWatcher()
         {
@@ -51,7 +49,7 @@ namespace PeglinQuickRestart.Tests
         }
 
         [Fact]
-        public void HoldingTheKeyRestartsWithTheSameSetup()
+        public void HoldingTheKeyRestartsWithTheSamePlayer.RunSetup()
         {
             var run = Game.NewRun(Class.Ranger, 2);
             var seed = StaticGameData.currentSeed;
@@ -88,10 +86,10 @@ namespace PeglinQuickRestart.Tests
         }
 
         [Fact]
-        public void RestartButtonOnBattleDeathRestartsWithTheSameSetup()
+        public void RestartButtonOnBattleDeathRestartsWithTheSamePlayer.RunSetup()
         {
             var run = Game.NewRun(Class.Mage, 1, "BUTTON1", Orbs, new[] { RelicEffect.SHARP_ROCK });
-            var setup = Setup();
+            var setup = Player.RunSetup();
             var heard = new List<string>();
             QuickRestartApi.SetRestartListener("test", heard.Add);
             var health = Object.FindObjectOfType<PlayerHealthController>();
@@ -120,7 +118,7 @@ namespace PeglinQuickRestart.Tests
             restart.onClick.Invoke();
             Assert.False(endRun.interactable || restart.interactable);
             Assert.True(Player.UntilNewRun(run, 10f));
-            Assert.Equal(setup, Setup());
+            Assert.Equal(setup, Player.RunSetup());
             Assert.Equal(new[] { "button" }, heard);
         }
 
@@ -136,14 +134,14 @@ namespace PeglinQuickRestart.Tests
             EngineLoop.KeysDown.Add(KeyCode.X);
             Assert.True(Player.Until(() => Player.Loaded("RunSummary"), 10f));
             Assert.True(Player.UntilNewRun(run, 10f));
-            Assert.Equal("Warrior, Cruciball 5, seed DEATH2, orbs [StoneOrb, StoneOrb], relics []", Setup());
+            Assert.Equal("Warrior, Cruciball 5, seed DEATH2, orbs [StoneOrb, StoneOrb], relics []", Player.RunSetup());
         }
 
         [Fact]
         public void RecordFileCarriesTheSetupToARunContinuedLater()
         {
             Game.NewRun(Class.Mage, 3, "CONTINUE1", Orbs, new[] { RelicEffect.OLD_MAP });
-            var setup = Setup();
+            var setup = Player.RunSetup();
             var record = RunSetupRecord.Parse(File.ReadAllText(Game.RecordFile));
             Assert.Equal(("Mage", 3, "CONTINUE1", "CONTINUE1"), (record.Class, record.CruciballLevel, record.Seed, record.RunSeed));
             Assert.Equal(Orbs, record.Orbs);
@@ -161,7 +159,7 @@ namespace PeglinQuickRestart.Tests
 
             Player.Hold(KeyCode.X, 1.6f);
             Assert.True(Player.UntilNewRun(run, 10f));
-            Assert.Equal(setup, Setup());
+            Assert.Equal(setup, Player.RunSetup());
         }
 
         [Fact]
