@@ -49,7 +49,7 @@ namespace PeglinQuickRestart.Tests
         }
 
         [Fact]
-        public void HoldingTheKeyRestartsWithTheSamePlayer.RunSetup()
+        public void HoldingTheKeyRestartsWithTheSameSetup()
         {
             var run = Game.NewRun(Class.Ranger, 2);
             var seed = StaticGameData.currentSeed;
@@ -86,7 +86,7 @@ namespace PeglinQuickRestart.Tests
         }
 
         [Fact]
-        public void RestartButtonOnBattleDeathRestartsWithTheSamePlayer.RunSetup()
+        public void RestartButtonOnBattleDeathRestartsWithTheSameSetup()
         {
             var run = Game.NewRun(Class.Mage, 1, "BUTTON1", Orbs, new[] { RelicEffect.SHARP_ROCK });
             var setup = Player.RunSetup();
