@@ -24,5 +24,6 @@ var restarted = Player.UntilNewRun(firstRun);
 var second = Player.RunSetup();
 Console.WriteLine("First run: " + first);
 Console.WriteLine("New run:   " + (restarted ? second : "none started"));
-Console.WriteLine(restarted && second == first ? "Same setup." : "Not the same setup.");
-return restarted && second == first ? 0 : 1;
+var same = restarted && second == first;
+Console.WriteLine(same ? "Same setup." : "Not the same setup.");
+return same ? 0 : 1;

@@ -150,11 +150,7 @@ namespace PeglinQuickRestart.Tests
 
             // Another run, then the first continued as a later session would, from its save and the file.
             Game.NewRun(Class.Warrior, 0);
-            File.WriteAllText(Game.RecordFile, file);
-            SaveManager.Saved = save;
-            Game.MainMenu();
-            Object.FindObjectOfType<PlayButton>().ContinueRun();
-            Assert.True(Player.Until(() => Player.Loaded("Run")));
+            ContinueLater(file, save);
             var run = Object.FindObjectOfType<GameInit>();
 
             Player.Hold(KeyCode.X, 1.6f);
@@ -165,7 +161,7 @@ namespace PeglinQuickRestart.Tests
         [Fact]
         public void SavedSetupThatNoLongerFitsSkipsUnknownOrbsAndStopsOnALockedClass()
         {
-            ContinueWithRecord(new RunSetupRecord { Class = "Ranger", CustomLoadout = true, Orbs = { "IceOrb", "GoldOrb" }, RunSeed = "OLD1" });
+            ContinueLater(new RunSetupRecord { Class = "Ranger", CustomLoadout = true, Orbs = { "IceOrb", "GoldOrb" }, RunSeed = "OLD1" });
             var log = Game.Logged(() => Assert.True(QuickRestartApi.RequestRestart("test")));
             var run = Object.FindObjectOfType<GameInit>();
             log += Game.Logged(() => Assert.True(Player.UntilNewRun(run, 10f)));
@@ -173,16 +169,20 @@ namespace PeglinQuickRestart.Tests
             Assert.Equal(Class.Ranger, StaticGameData.chosenClass);
             Assert.Equal(new[] { "IceOrb" }, StaticGameData.startingOrbs);
 
-            ContinueWithRecord(new RunSetupRecord { Class = "Alchemist", RunSeed = "OLD2" });
+            ContinueLater(new RunSetupRecord { Class = "Alchemist", RunSeed = "OLD2" });
             Assert.True(QuickRestartApi.RequestRestart("test"));
             Assert.True(Player.Until(() => Game.Shows("Restart stopped: Alchemist isn't available"), 10f));
             Assert.True(Player.Loaded("MainMenu"));
         }
 
-        private static void ContinueWithRecord(RunSetupRecord record)
+        private static void ContinueLater(RunSetupRecord record) =>
+            ContinueLater(record.Serialize(), new SavedRun { seed = record.RunSeed, chosenClass = Class.Warrior, isCustomRun = true });
+
+        /// <summary>Continues a run from the main menu as a later session would, with this record file and save.</summary>
+        private static void ContinueLater(string recordFile, SavedRun save)
         {
-            File.WriteAllText(Game.RecordFile, record.Serialize());
-            SaveManager.Saved = new SavedRun { seed = record.RunSeed, chosenClass = Class.Warrior, isCustomRun = true };
+            File.WriteAllText(Game.RecordFile, recordFile);
+            SaveManager.Saved = save;
             Game.MainMenu();
             Object.FindObjectOfType<PlayButton>().ContinueRun();
             Assert.True(Player.Until(() => Player.Loaded("Run")));
