@@ -294,7 +294,7 @@ namespace PeglinQuickRestart
                     _restarting = true;
                     return true;
                 default:
-                    // Refused: give the buttons back.
+                    // NotStarted: give the buttons back.
                     _leaving = false;
                     _restart.interactable = true;
                     return false;
