@@ -71,9 +71,9 @@ namespace PeglinQuickRestart
             Plugin.Log.LogInfo($"Restart requested by {(string.IsNullOrEmpty(guid) ? "another mod" : guid)}.");
             // If a death screen is active, its Press runs so that its buttons lock and its state
             // is tracked; Press returns false if that screen is already leaving.
-            var endRun = RunOverScreen.Current;
+            var runOver = RunOverScreen.Current;
             // Both Handled and Started count as success; only NotStarted gives false.
-            return endRun != null ? endRun.Press("api") : restarter.Request(null, "api") != RestartResult.NotStarted;
+            return runOver != null ? runOver.Press("api") : restarter.Request(null, "api") != RestartResult.NotStarted;
         }
 
         /// <summary>

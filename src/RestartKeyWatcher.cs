@@ -50,8 +50,8 @@ namespace PeglinQuickRestart
             if (!_hold.Update(held, charging, Mathf.Min(Time.unscaledDeltaTime, MaxHoldStep))) return;
 
             // On the game over screen the restart goes through its button, so the screen's state gets updated as well.
-            var endRun = RunOverScreen.Current;
-            if (endRun != null) endRun.Press("key");
+            var runOver = RunOverScreen.Current;
+            if (runOver != null) runOver.Press("key");
             else _restarter.Request(null, "key");
         }
 
