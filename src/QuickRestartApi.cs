@@ -73,7 +73,7 @@ namespace PeglinQuickRestart
             // is tracked; Press returns false if that screen is already leaving.
             var runOver = RunOverScreen.Current;
             // Both Handled and Started count as success; only NotStarted gives false.
-            return runOver != null ? runOver.Press("api") : restarter.Request(null, "api") != RestartResult.NotStarted;
+            return runOver != null ? runOver.Press(RestartSources.Api) : restarter.Request(null, RestartSources.Api) != RestartResult.NotStarted;
         }
 
         /// <summary>

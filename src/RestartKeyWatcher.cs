@@ -51,8 +51,8 @@ namespace PeglinQuickRestart
 
             // On the game over screen the restart goes through its button, so the screen's state gets updated as well.
             var runOver = RunOverScreen.Current;
-            if (runOver != null) runOver.Press("key");
-            else _restarter.Request(null, "key");
+            if (runOver != null) runOver.Press(Core.RestartSources.Key);
+            else _restarter.Request(null, Core.RestartSources.Key);
         }
 
         private static bool IsPadButton(KeyCode key) =>

@@ -169,7 +169,7 @@ namespace PeglinQuickRestart
                 // A new event drops every persistent listener copied from End Run, including its
                 // call to FadeInAndLoadRunSummary, so the copy only ever calls Press.
                 restartButton.onClick = new Button.ButtonClickedEvent();
-                restartButton.onClick.AddListener(() => Press("button"));
+                restartButton.onClick.AddListener(() => Press(Core.RestartSources.Button));
 
                 // Moved next to End Run with worldPositionStays false, so it keeps its local
                 // layout values and sits just after End Run among the siblings.
