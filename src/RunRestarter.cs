@@ -375,7 +375,6 @@ internal sealed class RunRestarter
         PeglinSceneLoader.Instance.LoadScene(PeglinSceneLoader.Scene.MainMenu, LoadSceneMode.Single, false, 0.5f);
     }
 
-    // class, level, seed and loadout against the new-game screen
     /// <summary>Applies the class, Cruciball level, loadout and seed to the new-game screen.</summary>
     /// <returns>A message to abort with, or null once the setup is in place.</returns>
     private static string? ApplySetup(RunSetupRecord setup, LoadoutManager loadout, CharacterSelectController characters)
@@ -424,9 +423,9 @@ internal sealed class RunRestarter
             RelicManager? relics = LoadoutRelicManager(loadout);
             // ResolveAll splits the stored names into Found objects and Skipped names. Orbs are
             // looked up through the loadout's deck manager, relics through FindRelic.
-            Core.Resolved<GameObject> orbs = SetupResolver.ResolveAll(
+            Resolved<GameObject> orbs = SetupResolver.ResolveAll(
                 setup.Orbs, name => deck == null ? null : deck.GetOrbPrefabFromName(name));
-            Core.Resolved<Relic> startingRelics = SetupResolver.ResolveAll(
+            Resolved<Relic> startingRelics = SetupResolver.ResolveAll(
                 setup.Relics, name => FindRelic(relics, name));
             foreach (string name in orbs.Skipped)
                 Plugin.Log.LogWarning($"Starting orb {name} isn't known to the game; restarting without it.");
