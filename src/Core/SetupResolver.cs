@@ -31,7 +31,7 @@ namespace PeglinQuickRestart.Core
             if (namedValues.TryGetValue(saved, out var named)) { return named; }
             // A name match wins over a numeric reading. For example, "-1" and "+2" parse, but " 3"
             // with a space, or an unknown name, gives null.
-            return int.TryParse(saved, NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out var value) ? value : (int?)null;
+            return int.TryParse(saved, NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out var value) ? value : null;
         }
 
         /// <summary>
